@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Imaging;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.System;
+
+namespace Lumen;
+
+public partial class MainWindow : Window
+{
+    private async void OpenWith(MediaFile file)
+    {
+        var file2 = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path);
+        if (_shareManager is null)
+        {
+            _shareManager = DataTransferManagerInterop.GetForWindow(WindowHandle);
+            _shareManager.DataRequested += OnShareRequested;
+        }
+        _shareFile = file2;
+        DataTransferManagerInterop.ShowShareUIForWindow(WindowHandle);
+    }
+
+    private async void OpenInClipchamp(MediaFile file)
+    {
+        var f = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path);
+        var options = new LauncherOptions
+        {
+            TargetApplicationPackageFamilyName = ClipchampPackage
+        };
+        if (!await Launcher.LaunchFileAsync(f, options))
+            ShowToast("Clipchamp isn't available for this file");
+    }
+
+    private async void OpenWithPicker(MediaFile? file)
+    {
+        if (file is null) return;
+        var f = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path);
+        var options = new LauncherOptions { DisplayApplicationPicker = true };
+        WinRT.Interop.InitializeWithWindow.Initialize(options, WindowHandle);
+        await Launcher.LaunchFileAsync(f, options);
+    }
+
+    /// <summary>Puts the image on the Windows lock screen or desktop wallpaper and confirms it</summary>
+    private async void Wallpaper(MediaFile file, bool lockScreen)
+    {
+        var target = lockScreen ? "Lock screen" : "Desktop wallpaper";
+        try
+        {
+            var bitmap = file.IsVideo ? _lightbox.Image.Source as BitmapSource : await Decode(file.Path);
+            if (bitmap is null) { ShowToast("Nothing here we can set"); return; }
+            var tempPath = Path.Combine(Path.GetTempPath(), $"Lumen-wp-{file.Path.GetHashCode()}.png");
+            await Task.Run(() => WriteImage(bitmap, tempPath, ExportFormat.Png, 92));
+            var img = await Windows.Storage.StorageFile.GetFileFromPathAsync(tempPath);
+            try
+            {
+                if (lockScreen)
+                    await Windows.System.UserProfile.LockScreen.SetImageFileAsync(img);
+                else
+                    await Native.SetWallpaperAsync(WindowHandle, img);
+                ShowToast($"{target} updated");
+            }
+            finally { try { File.Delete(tempPath); } catch { } }
+        }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or COMException or ArgumentException or InvalidOperationException)
+        { ShowToast($"{target} could not be changed"); }
+    }
+}
