@@ -11,8 +11,6 @@ namespace Lumen;
 
 public partial class MainWindow
 {
-    private bool VideoReady => _videoOpened && !ClipOpen;
-
     private void PlaybackMenu_Opened(object sender, RoutedEventArgs e)
     {
         var media = Current?.IsVideo == true && _videoOpened;
@@ -425,14 +423,6 @@ public partial class MainWindow
     }
 
     // ---------------------------------------------------------------- undo
-
-    /// <summary>One undoable action.</summary>
-    private interface UndoStep { string Label { get; } }
-    private record RecycledStep(List<string> Paths) : UndoStep { public string Label => "deletion"; }
-    /// <summary>Held back, not yet put into effect. Undo just releases it.</summary>
-    private record HeldDeleteStep(List<string> Paths) : UndoStep { public string Label => "deletion"; }
-    private record MovedStep(List<(string From, string To)> Moves) : UndoStep { public string Label => "move"; }
-    private record CopiedStep(List<string> Created) : UndoStep { public string Label => "copy"; }
 
     private void PushUndo(UndoStep step)
     {

@@ -132,7 +132,7 @@ public partial class MainWindow
                 Vlc.Muted = _settings.Muted;
                 Vlc.ApplyAudio();
             }
-            Vlc.Open(file.Path, resume, hardware: _settings.HardwareDecoding && !animation, animation: animation);
+            Vlc.Open(file.Path, resume, preferHardware: _settings.HardwareDecoding && !animation, loop: animation);
         }
         catch (Exception ex)
         {

@@ -55,7 +55,7 @@ public partial class MainWindow : Window
                     "Or open a whole folder to browse everything in it. You can also drop files or folders here.",
                     "\uE838");
             }
-            else if (FilterActive && _allFiles.Count > 0 && (_minStars > 0 || _nameFilter.Length > 0 || _typeFilter != TypeFilter.All || _dateFilter != DateFilter.All))
+            else if (FilterActive && _allFiles.Count > 0 && (_minStars > 0 || _nameFilter.Length > 0 || _typeFilter != TypeFilter.All || _dateFilter != DateFilter.Any))
             {
                 ShowMessage("Nothing matches the filter", "Change it in the filter bar (Ctrl+F), or press Clear to show everything", "");
             }
@@ -460,7 +460,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Zoom to an absolute level, keeping whatever is under <paramref name="anchor" /> (screen position) fixed.</summary>
-    private void SetZoom(double zoom, Point? anchor)
+    private void SetZoom(double zoom, Point? anchor = null)
     {
         if (Current is null)
         {

@@ -70,7 +70,7 @@ public partial class MainWindow
                 data.SetImage(await LoadAsync(file.Path));
             }
 
-            Clipboard.SetDataObject(data, copy: true);
+            System.Windows.Clipboard.SetDataObject(data, copy: true);
             ShowToast(file.IsVideo ? "File copied" : "Image copied");
         });
     }

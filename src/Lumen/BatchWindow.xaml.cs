@@ -143,7 +143,7 @@ public partial class BatchWindow : Window
 			? RenameStyle.DateNumber
 			: StyleName.IsChecked == true
 				? RenameStyle.NameNumber
-				: RenameStyle.Date;
+				: RenameStyle.DateTaken;
 		Options.BaseName = BaseNameInput.Text;
 	}
 

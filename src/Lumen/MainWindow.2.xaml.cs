@@ -94,12 +94,12 @@ public partial class MainWindow : Window
     internal void ShowWhatsNew()
     {
         var notes = ReleaseNotes.FirstOrDefault(n => n.Version == CurrentMinor);
-        if (notes.Items == null) notes = ReleaseNotes[0];
+        if (notes.Changes == null) notes = ReleaseNotes[0];
 
         FillInfoCard(
             title: $"What's new in Lumen {Updater.Current.Major}.{Updater.Current.Minor}",
             subtitle: "Updated. Here's what you can do now.",
-            items: notes.Items.ToList(),
+            items: notes.Changes.ToList(),
             primary: IsDefaultForPhotos() ? null : ("Make Lumen my default", OpenDefaultAppsSettings));
     }
 
@@ -297,9 +297,13 @@ public partial class MainWindow : Window
 
     #endregion
 
+    /// <summary>Writes a line to the trace output; safe from any thread.</summary>
+    internal static void Debug(string message) =>
+        Trace.WriteLine($"[Lumen {DateTime.Now:HH:mm:ss.fff}] {message}");
+
     #region Constructor
 
-    public MainWindow(string startPath)
+    public MainWindow(string? startPath)
     {
         _startPath = startPath;
         InitializeComponent();

@@ -235,7 +235,7 @@ public partial class MainWindow : Window
             var stars = _stars.Get(from);
             if (stars > 0) { _stars.Set(to, stars); _stars.Set(from, 0); }
         }
-        var followed = done.FirstOrDefault(d => d.From.Equals(current, StringComparison.OrdinalIgnoreCase)).To ?? current;
+        var followed = done.FirstOrDefault(d => d.from.Equals(current, StringComparison.OrdinalIgnoreCase)).to ?? current;
         await RescanKeepingAsync(followed);
         ShowUndoToast(failedNames.Count > 0
             ? $"Renamed {done.Count}, {failedNames.Count} couldn't be renamed"

@@ -116,7 +116,7 @@ public partial class SettingsWindow : Window
         settings.ShowDetails = ShowDetails;
         settings.ShowLocation = LocationSetting.IsChecked == true;
         settings.EnlargeSmallImages = EnlargeSetting.IsChecked == true;
-        settings.Sort = SortSetting.IsChecked == true ? SortMode.DateNewest : SortMode.Alphabetical;
+        settings.Sort = SortSetting.IsChecked == true ? SortMode.DateNewest : SortMode.Name;
         settings.Muted = MutedSetting.IsChecked == true;
         settings.LoopVideos = LoopSetting.IsChecked == true;
         settings.PlayNextVideo = NextSetting.IsChecked == true;

@@ -51,7 +51,7 @@ public sealed record MediaFile(string Path, string Name, DateTime Modified, bool
     /// <summary>Sorts by folder and name, natural-order so "2" comes before "10", or by date, newest first</summary>
     public static void SortList(List<MediaFile> list, SortMode mode)
     {
-        if (mode != SortMode.DateModified)
+        if (mode != SortMode.DateNewest)
             list.Sort((a, b) =>
             {
                 var byFolder = Native.StrCmpLogicalW(System.IO.Path.GetDirectoryName(a.Path) ?? "", System.IO.Path.GetDirectoryName(b.Path) ?? "");
@@ -67,3 +67,6 @@ public sealed record MetaRow(string Label, string Value);
 
 /// <summary>A titled group of metadata lines</summary>
 public sealed record MetaSection(string Title, List<MetaRow> Rows);
+
+/// <summary>What one file's details read gives: its sections, in panel order</summary>
+public sealed record MetaResult(List<MetaSection> Sections);
