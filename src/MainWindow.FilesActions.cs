@@ -448,7 +448,7 @@ public partial class MainWindow
         }
         else if (step is RecycledStep rec)
         {
-            await Task.Run(() => { foreach (var p in rec.Paths) if (Native.Restore(p)) failed++; });
+            await Task.Run(() => { foreach (var p in rec.Paths) if (!RecycleBin.Restore(p)) failed++; });
             show = rec.Paths[0];
         }
         else if (step is MovedStep moved)

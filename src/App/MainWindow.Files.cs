@@ -17,6 +17,13 @@ public partial class MainWindow : Window
         if (d.ShowDialog(this) == true) await OpenPathAsync(d.FolderName);
     }
 
+    private async void PickFile()
+    {
+        var patterns = string.Join(";", MediaFile.ImageExtensions.Concat(MediaFile.VideoExtensions).Select(x => "*" + x));
+        var d = new OpenFileDialog { InitialDirectory = _folder ?? "", Filter = "Photos and videos|" + patterns };
+        if (d.ShowDialog(this) == true) await OpenPathAsync(d.FileName);
+    }
+
     private void CopyPath()
     {
         if (Current == null) return;
@@ -63,7 +70,7 @@ public partial class MainWindow : Window
     private void Star4_Click(object sender, RoutedEventArgs e) => ToggleStar(4);
     private void Star5_Click(object sender, RoutedEventArgs e) => ToggleStar(5);
     private void StarClear_Click(object sender, RoutedEventArgs e) { if (Current != null) SetStars(Current, 0); }
-    private async void Delete_Click(object sender, RoutedEventArgs e) => await DeleteCurrentAsync();
+    private async void Delete_Click(object sender, RoutedEventArgs e) => await DeleteTargetsAsync();
 
     // ---- window placement --------------------------------------------------
     private void RestorePlacement()

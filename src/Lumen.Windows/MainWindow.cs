@@ -87,10 +87,10 @@ public partial class MainWindow
         await RunMediaActionAsync("Couldn't open Windows Share", async () =>
         {
             _shareFile = await StorageFile.GetFileFromPathAsync(file.Path);
-            var manager = DataTransferManager.GetForWindow(WindowHandle);
+            var manager = DataTransferManagerInterop.GetForWindow(WindowHandle);
             manager.DataRequested -= OnShareRequested;
             manager.DataRequested += OnShareRequested;
-            _ = DataTransferManager.ShowShareUIForWindow(WindowHandle);
+            DataTransferManagerInterop.ShowShareUIForWindow(WindowHandle);
         });
     }
 
@@ -267,7 +267,7 @@ public partial class MainWindow
             var storageFile = await StorageFile.GetFileFromPathAsync(file.Path);
             var options = new LauncherOptions
             {
-                TargetApplicationPackageFamilyName = "Clipchamp.Clipchamp_yxz26nhyzhcsm",
+                TargetApplicationPackageFamilyName = ClipchampPackage,
             };
             bool launched = await Launcher.LaunchFileAsync(storageFile, options);
             if (!launched)
@@ -287,11 +287,31 @@ public partial class MainWindow
         await RunMediaActionAsync("Couldn't open the Windows app picker", async () =>
         {
             var storageFile = await StorageFile.GetFileFromPathAsync(file.Path);
-            _ = Launcher.LaunchFileAsync(storageFile, new LauncherOptions { DisplayApplicationPicker = true });
+            var options = new LauncherOptions { DisplayApplicationPicker = true };
+            WinRT.Interop.InitializeWithWindow.Initialize(options, WindowHandle);
+            await Launcher.LaunchFileAsync(storageFile, options);
         });
     }
 
-    private async void LockScreen_Click(object sender, RoutedEventArgs e) => await SetAsAsync(true);
+    private enum PendingSetting
+    {
+        LockScreen,
+        Wallpaper,
+    }
+
+    private static readonly Uri DesktopBackgroundUri = new("ms-settings:personalization-background");
+    private PendingSetting? _pendingSetting;
+    private string? _pendingPath;
+    private string? _pendingDefaultPath;
+
+    private void LockScreen_Click(object sender, RoutedEventArgs e)
+    {
+        if (Current is { IsVideo: false } file)
+        {
+            Wallpaper(file, lockScreen: true);
+        }
+    }
+
     private async void Background_Click(object sender, RoutedEventArgs e) => await SetAsAsync(false);
 
     private async Task SetAsAsync(bool lockScreen)

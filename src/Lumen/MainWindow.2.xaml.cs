@@ -556,9 +556,9 @@ public partial class MainWindow : Window
 
             // Throwing away a buffer this size and rescanning the whole drive over
             // a network share is what makes the mouse go dead, so this only debounces.
-            w.Created += (_, _) => RequestRescan();
-            w.Deleted += (_, _) => RequestRescan();
-            w.Renamed += (_, _) => RequestRescan();
+            w.Created += (_, _) => QueueRescan();
+            w.Deleted += (_, _) => QueueRescan();
+            w.Renamed += (_, _) => QueueRescan();
             w.EnableRaisingEvents = true;
             _watcher = w;
         }

@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         var target = lockScreen ? "Lock screen" : "Desktop wallpaper";
         try
         {
-            var bitmap = file.IsVideo ? _lightbox.Image.Source as BitmapSource : await Decode(file.Path);
+            var bitmap = file.IsVideo ? _vlc?.CurrentFrame() : await LoadAsync(file.Path);
             if (bitmap is null) { ShowToast("Nothing here we can set"); return; }
             var tempPath = Path.Combine(Path.GetTempPath(), $"Lumen-wp-{file.Path.GetHashCode()}.png");
             await Task.Run(() => WriteImage(bitmap, tempPath, ExportFormat.Png, 92));
