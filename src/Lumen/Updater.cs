@@ -58,7 +58,7 @@ public static class Updater
         // Only the default feed must point at an HTTPS download; a feed set through the environment may not.
         // A SHA-256 checksum is required either way.
         if ((!info.Url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && FeedUrl == DefaultFeed)
-            || info.Sha256.Length != 64)
+            || info.Sha256?.Length != 64)
             return null;
 
         return Normalize(version) > Normalize(Current) ? info : null;

@@ -53,7 +53,7 @@ public sealed class UpdaterTests : IDisposable
         _timeout.Dispose();
     }
 
-    public static TheoryData<string, string, bool> Entries()
+    public static TheoryData<string, string?, bool> Entries()
     {
         var c = Updater.Current;
         return new()
@@ -61,14 +61,14 @@ public sealed class UpdaterTests : IDisposable
             { $"v{c.Major + 1}.0.0-beta+abc", Sha64, true },                   // newer
             { $"{c.Major}.{c.Minor}.{Math.Max(0, c.Build)}.0", Sha64, false }, // the same, written with four parts
             { "0.1", Sha64, false },                                           // older
-            { $"{c.Major + 1}.0", "", false },                                 // no checksum
+            { $"{c.Major + 1}.0", null, false },                                 // no checksum
             { "latest", Sha64, false },                                        // no version in it
         };
     }
 
     [Theory]
     [MemberData(nameof(Entries))]
-    public async Task CheckOffersOnlyANewerVerifiableRelease(string version, string sha256, bool offered)
+    public async Task CheckOffersOnlyANewerVerifiableRelease(string version, string? sha256, bool offered)
     {
         _feed = JsonSerializer.Serialize(new { version, url = _root + "setup.exe", sha256, notes = "Faster" });
 
