@@ -79,10 +79,8 @@ public partial class MainWindow
         try
         {
             using var stream = File.OpenRead(path);
-            if (BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation,
-                    BitmapCacheOption.None).Frames[0].Metadata is BitmapMetadata meta
-                && meta.GetQuery("System.Photo.Orientation") is ushort o && o is >= 1 and <= 8)
-                return o;
+            return ImageLoader.Orientation(BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation,
+                BitmapCacheOption.None).Frames[0]);
         }
         catch { }
         return 1;
