@@ -93,12 +93,7 @@ public partial class MainWindow
     /// </summary>
     internal static ushort Compose(ushort orientation, int quarterTurns)
     {
-        (int turn, bool flip) = orientation switch
-        {
-            2 => (0, true),   3 => (2, false), 4 => (2, true),
-            5 => (1, true),   6 => (1, false), 7 => (3, true),
-            8 => (3, false),  _ => (0, false),
-        };
+        (int turn, bool flip) = ImageLoader.Turns(orientation);
         int total = ((flip ? turn - quarterTurns : turn + quarterTurns) % 4 + 4) % 4;
         return (total, flip) switch
         {

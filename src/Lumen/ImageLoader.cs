@@ -32,22 +32,22 @@ public static class ImageLoader
         return 1;
     }
 
-    /// <summary>
-    /// Turns pixels the way the flag says, in the terms MainWindow.Compose writes it: a clockwise turn,
-    /// then a horizontal mirror. The result is decoded and frozen.
-    /// </summary>
+    /// <summary>The flag in EXIF's own terms, as MainWindow.Compose reads and writes it: clockwise quarter turns, then a horizontal mirror.</summary>
+    internal static (int turn, bool flip) Turns(ushort orientation) => orientation switch
+    {
+        2 => (0, true),   3 => (2, false), 4 => (2, true),
+        5 => (1, true),   6 => (1, false), 7 => (3, true),
+        8 => (3, false),  _ => (0, false),
+    };
+
+    /// <summary>Turns pixels the way the flag says. The result is decoded and frozen.</summary>
     internal static BitmapSource Upright(BitmapSource bmp, ushort orientation)
     {
-        (double angle, bool flip) = orientation switch
-        {
-            2 => (0, true),    3 => (180, false), 4 => (180, true),
-            5 => (90, true),   6 => (90, false),  7 => (270, true),
-            8 => (270, false), _ => (0, false),
-        };
-        if (angle != 0 || flip)
+        (int quarters, bool flip) = Turns(orientation);
+        if (quarters != 0 || flip)
         {
             var turn = new TransformGroup();
-            turn.Children.Add(new RotateTransform(angle));
+            turn.Children.Add(new RotateTransform(quarters * 90));
             if (flip) turn.Children.Add(new ScaleTransform(-1, 1));
             // Cached here, so the turn is paid on the worker thread rather than at first render.
             bmp = new CachedBitmap(new TransformedBitmap(bmp, turn), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
