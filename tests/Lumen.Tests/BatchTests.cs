@@ -31,6 +31,14 @@ public sealed class BatchTests : IDisposable
     }
 
     [Fact]
+    public void ConvertingBesideTheOriginalNeverPlansOntoIt()
+    {
+        var item = Assert.Single(Batch.Plan([Make("a.jpg")], new BatchOptions { IntoSubfolder = false }));
+
+        Assert.Equal(Path.Combine(_dir, "a (2).jpg"), item.Destination);
+    }
+
+    [Fact]
     public void NameAndNumberPadsAndNeverTakesAnOutsidersName()
     {
         Make("Trip 002.jpg", "not part of the run");

@@ -57,7 +57,8 @@ public static class Batch {
                 };
             }
 
-            string dest = Unique(dir, stem, ext, taken_, sources, f.Path);
+            // Renaming gives up each file's own name; a converted copy leaves the original where it is.
+            string dest = Unique(dir, stem, ext, taken_, o.Convert ? [] : sources, o.Convert ? "" : f.Path);
             plan.Add(new BatchItem(f, dest));
         }
         return plan;
