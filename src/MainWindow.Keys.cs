@@ -61,6 +61,7 @@ public partial class MainWindow
             case Key.Right: Navigate(1); return true;
             case Key.Home: Navigate(-_files.Count); return true;
             case Key.End: Navigate(_files.Count); return true;
+            case Key.Escape when _slideshowTimer.IsEnabled: StopSlideshow(); return true;
             case Key.Escape when _fullscreen: ToggleFullscreen(); return true;
             case Key.Space when video: TogglePause(); return true;
             case Key.L when video: CycleLoop(); return true;

@@ -153,6 +153,9 @@ namespace Lumen;
             case Key.Enter: case Key.Down:
                 Root.Focus();
                 return true;
+            case Key.F when (Keyboard.Modifiers & ModifierKeys.Control) != 0:
+                ToggleFilterBar();
+                return true;
             default:
                 return false;
         }

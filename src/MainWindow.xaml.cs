@@ -594,7 +594,7 @@ public partial class MainWindow : Window
     {
         for (DependencyObject? d = source as DependencyObject; d is not null;)
         {
-            if (ReferenceEquals(d, ZoomBar) || ReferenceEquals(d, VideoBar) || ReferenceEquals(d, DetailsPanel) || ReferenceEquals(d, MenuBarFrame) || ReferenceEquals(d, UpdateBanner) || ReferenceEquals(d, CompareHost) || ReferenceEquals(d, EditHost) || ReferenceEquals(d, Toast) || ReferenceEquals(d, InfoCard) || ReferenceEquals(d, GridHost) || ReferenceEquals(d, DupesHost) || ReferenceEquals(d, Filmstrip) || ReferenceEquals(d, StatusBarFrame))
+            if (ReferenceEquals(d, ZoomBar) || ReferenceEquals(d, VideoBar) || ReferenceEquals(d, DetailsPanel) || ReferenceEquals(d, MenuBarFrame) || ReferenceEquals(d, UpdateBanner) || ReferenceEquals(d, CompareHost) || ReferenceEquals(d, EditHost) || ReferenceEquals(d, Toast) || ReferenceEquals(d, InfoCard) || ReferenceEquals(d, GridHost) || ReferenceEquals(d, DupesHost) || ReferenceEquals(d, Filmstrip) || ReferenceEquals(d, StatusBarFrame) || ReferenceEquals(d, FilterBar))
             {
                 return true;
             }

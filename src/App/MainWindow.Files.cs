@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         int stars = has ? _stars.Get(Current!.Path) : 0;
         MenuCopy.IsEnabled = MenuShare.IsEnabled = MenuOpenWith.IsEnabled = has;
         MenuDelete.IsEnabled = has;
-        MenuDelete.Header = HasMultiSelection ? $"Delete {Filmstrip.SelectedItems.Count} files" : "Delete";
+        MenuDelete.Header = HasMultiSelection ? $"Delete {Targets().Count} files" : "Delete";
         MenuMoveTo.IsEnabled = MenuCopyTo.IsEnabled = has;
         FillMoveMenu(MenuMoveTo, false);
         FillMoveMenu(MenuCopyTo, true);

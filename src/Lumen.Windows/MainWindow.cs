@@ -673,7 +673,7 @@ public partial class MainWindow
         EditUndo.IsEnabled = _undo.Count > 0;
         EditUndo.Header = _undo.Count > 0 ? $"_Undo {_undo[^1].Label}" : "_Undo";
         EditCopy.IsEnabled = EditCopyPath.IsEnabled = EditDelete.IsEnabled = hasFile;
-        EditDelete.Header = HasMultiSelection ? $"_Delete {Filmstrip.SelectedItems.Count} files" : "_Delete";
+        EditDelete.Header = HasMultiSelection ? $"_Delete {Targets().Count} files" : "_Delete";
         EditSelectAll.IsEnabled = _files.Count > 1;
         EditRate.IsEnabled = EditBookmark.IsEnabled = EditMoveTo.IsEnabled = EditCopyTo.IsEnabled = hasFile;
         EditStarClear.IsEnabled = hasFile && stars > 0;
