@@ -198,6 +198,7 @@ public sealed class VlcPlayer : IDisposable
         UsingHardware = hw;
         media.AddOption(hw ? ":avcodec-hw=any" : ":avcodec-hw=none");
         if (_loop) media.AddOption(":input-repeat=65535");
+        if (_loop) media.AddOption(":demux=avformat");   // VLC's own GIF demuxer shows only the first frame
         if (startMs > 0) media.AddOption($":start-time={startMs / 1000d:0.###}".Replace(',', '.'));
         var old = _media;
         _media = media;
@@ -264,7 +265,7 @@ public sealed class VlcPlayer : IDisposable
         if (_mp.State is VLCState.Stopped or VLCState.Ended && _media != null)
         {
             _mp.Stop();
-            _mp.Play(_media);
+            Start(new Media(Lib, _path!), UsingHardware, 0);   // a fresh media, so an old :start-time isn't applied again
             return;
         }
         _mp.SetPause(false);
