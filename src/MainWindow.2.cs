@@ -42,7 +42,7 @@ public partial class MainWindow
         int ok = 0;
         foreach (MediaFile f in images)
             if (await RotateFileAsync(f.Path, quarterTurns, images.Count == 1, images.Count > 1)) ok++;
-        if (ok > 0) await RescanKeepingAsync(Current?.Path);   // new records, so the thumbnails reload turned
+        if (ok > 0) await RescanAsync();   // new records, so the thumbnails reload turned
         if (images.Count > 1) ShowToast($"Rotated {ok} of {images.Count} photos");
     }
 

@@ -486,7 +486,7 @@ public partial class MainWindow
         else if (step is RotatedStep rotated)
         {
             await RotateFileAsync(rotated.Path, -rotated.QuarterTurns, false, false);
-            await RescanKeepingAsync(rotated.Path);
+            await RescanAsync();
             ShowToast("Rotation undone");
             return;
         }
@@ -510,9 +510,6 @@ public partial class MainWindow
         fresh.RemoveAll(f => _held.Contains(f.Path));
         MediaFile.SortList(fresh, _settings.Sort);
         _allFiles = fresh;
-        // A changed file (a rotated photo) comes back as a new record: keep the grid's selection on it.
-        var selected = _gridSel.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        _gridSel.Clear(); _gridSel.UnionWith(fresh.Where(f => selected.Contains(f.Path)));
         ApplyFilter(path ?? Current?.Path);
         await ShowCurrentAsync();
     }

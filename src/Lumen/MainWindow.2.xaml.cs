@@ -585,6 +585,9 @@ public partial class MainWindow : Window
         var keep = Current?.Path;
         MediaFile.SortList(list, _settings.Sort);
         _allFiles = list;
+        // A changed file (a rotated photo) comes back as a new record: keep the grid's selection on it.
+        var selected = _gridSel.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        _gridSel.Clear(); _gridSel.UnionWith(list.Where(f => selected.Contains(f.Path)));
         ApplyFilter(keep);
 
         if (keep != null && (Current?.Path.Equals(keep, StringComparison.OrdinalIgnoreCase) ?? false))
