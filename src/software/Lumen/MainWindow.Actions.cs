@@ -14,7 +14,9 @@ public partial class MainWindow : Window
 {
     private async void OpenWith(MediaFile file)
     {
-        var file2 = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path);
+        Windows.Storage.StorageFile file2;
+        try { file2 = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ShowToast("Couldn't open Windows Share"); return; }
         if (_shareManager is null)
         {
             _shareManager = DataTransferManagerInterop.GetForWindow(WindowHandle);
@@ -26,7 +28,9 @@ public partial class MainWindow : Window
 
     private async void OpenInClipchamp(MediaFile file)
     {
-        var f = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path);
+        Windows.Storage.StorageFile f;
+        try { f = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ShowToast("Couldn't open this file in Clipchamp"); return; }
         var options = new LauncherOptions
         {
             TargetApplicationPackageFamilyName = ClipchampPackage
@@ -38,7 +42,9 @@ public partial class MainWindow : Window
     private async void OpenWithPicker(MediaFile? file)
     {
         if (file is null) return;
-        var f = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path);
+        Windows.Storage.StorageFile f;
+        try { f = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ShowToast("Couldn't open the Windows app picker"); return; }
         var options = new LauncherOptions { DisplayApplicationPicker = true };
         WinRT.Interop.InitializeWithWindow.Initialize(options, WindowHandle);
         await Launcher.LaunchFileAsync(f, options);
@@ -65,7 +71,7 @@ public partial class MainWindow : Window
             }
             finally { try { File.Delete(tempPath); } catch { } }
         }
-        catch (Exception ex) when (ex is UnauthorizedAccessException or COMException or ArgumentException or InvalidOperationException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or COMException or ArgumentException or InvalidOperationException)
         { ShowToast($"{target} could not be changed"); }
     }
 }

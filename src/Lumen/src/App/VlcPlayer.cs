@@ -502,9 +502,9 @@ public sealed class VlcPlayer : IDisposable
     public void Dispose()
     {
         _gen++;
-        // Stopping VLC can block, so tear the player down off the UI thread.
+        // Stopping VLC can block, so tear the player down off the UI thread, after the calls already queued.
         var mp = _mp;
-        Task.Run(() =>
+        Enqueue(() =>
         {
             try
             {
