@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         NormalizeRange();
         var a = _rangeA!.Value;
         var b = _rangeB!.Value;
-        if (gif && b - a > 15) { b = a + 15; ShowToast($"GIFs are capped at {15:0} seconds, saving the first {15:0}"); }
+        if (gif && b - a > VideoTools.MaxGifSeconds) { b = a + VideoTools.MaxGifSeconds; ShowToast($"GIFs are capped at {VideoTools.MaxGifSeconds:0} seconds, saving the first {VideoTools.MaxGifSeconds:0}"); }
         var src = _videoPath;
         var stamp = (ClipTime(a) + "-" + ClipTime(b)).Replace(':', '.');
         var dialog = new Microsoft.Win32.SaveFileDialog
@@ -458,7 +458,7 @@ public partial class MainWindow : Window
         viewport.Children.Add(badge);
         // Plain-language "how sharp" footnote.
         var qualityHint = best <= 0 ? "" :
-            first ? "Sharpest" : p.Sharpness >= best * 0.97 ? "Just as sharp" :
+            first ? "Sharpest" : p.Sharpness >= best * Duplicates.SharpTie ? "Just as sharp" :
             $"{Math.Round(p.Sharpness / best * 100)}% as sharp";
         viewport.Children.Add(new Border
         {

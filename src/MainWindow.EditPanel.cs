@@ -85,7 +85,7 @@ public partial class MainWindow : Window
         _angle = _brightness = _contrast = _saturation = 0;
 
         // The preview is at most 1600 pixels on its long side; the full-resolution image is kept for saving.
-        var scale = Math.Min(1.0, 1600 / (double)Math.Max(source.PixelWidth, source.PixelHeight));
+        var scale = Math.Min(1.0, PreviewMax / (double)Math.Max(source.PixelWidth, source.PixelHeight));
         var rendered = new FormatConvertedBitmap(
             scale < 1 ? new TransformedBitmap(source, new ScaleTransform(scale, scale)) : source,
             PixelFormats.Bgra32, null, 0);

@@ -281,7 +281,7 @@ public partial class MainWindow
     // ---------------------------------------------------------- move / copy
 
     private List<string> MoveTargets => _settings.MoveTargets
-        .Where(Directory.Exists).Take(9).ToList();
+        .Where(Directory.Exists).Take(MaxTargets).ToList();
 
     /// <summary>Ctrl+1..Ctrl+9 or Ctrl+Shift+1..Ctrl+Shift+9.</summary>
     private async Task MoveOrCopyToTargetAsync(int number, bool copy)
@@ -313,7 +313,7 @@ public partial class MainWindow
         var list = _settings.MoveTargets
             .Where(t => !t.Equals(folder, StringComparison.OrdinalIgnoreCase)).ToList();
         list.Add(folder);                               // newest last
-        while (list.Count > 9) list.RemoveAt(0);
+        while (list.Count > MaxTargets) list.RemoveAt(0);
         _settings.MoveTargets = list;
         _settings.Save();
     }

@@ -352,15 +352,15 @@ public partial class MainWindow : Window
         DragOver += (_, e) => { e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None; e.Handled = true; };
 
         // Log scale from 1/2x to 8x.
-        ZoomSlider.Minimum = Math.Log2(0.5);
-        ZoomSlider.Maximum = Math.Log2(8.0);
+        ZoomSlider.Minimum = Math.Log2(MinZoom);
+        ZoomSlider.Maximum = Math.Log2(MaxZoom);
         ZoomSlider.ValueChanged += (_, _) => { if (!_syncingSlider) SetZoom(Math.Pow(2, ZoomSlider.Value)); };
         ZoomInButton.Click += (_, _) => SetZoom(_zoom * 1.25);
         ZoomOutButton.Click += (_, _) => SetZoom(_zoom / 1.25);
         ZoomLabel.Click += (_, _) => SetZoom(1.0);
         DetailsButton.Click += (_, _) => ToggleDetails();
         DetailsClose.Click += (_, _) => ToggleDetails();
-        VideoBack.Click += (_, _) => JumpVideo(-10);
+        VideoBack.Click += (_, _) => JumpVideo(-VideoJumpSeconds);
         VideoForward.Click += (_, _) => JumpVideo(VideoJumpSeconds);
         InitVideoControls();
         InitUpdates();
@@ -496,8 +496,8 @@ public partial class MainWindow : Window
             ApplyFilter(select);
         }
         WatchFolder(folder);
-        if (deep && list.Count >= 100000)
-            ShowToast($"Showing the first {100000:N0} files");
+        if (deep && list.Count >= MediaFile.MaxRecursiveFiles)
+            ShowToast($"Showing the first {MediaFile.MaxRecursiveFiles:N0} files");
         await ShowCurrentAsync();
     }
 

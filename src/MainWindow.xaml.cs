@@ -53,7 +53,7 @@ public partial class MainWindow : Window
                 ShowMessage(
                     "Open a photo or video",
                     "Or open a whole folder to browse everything in it. You can also drop files or folders here.",
-                    "\uE838");
+                    FolderGlyph);
             }
             else if (FilterActive && _allFiles.Count > 0 && (_minStars > 0 || _nameFilter.Length > 0 || _typeFilter != TypeFilter.All || _dateFilter != DateFilter.Any))
             {
@@ -440,8 +440,8 @@ public partial class MainWindow : Window
 
         MessageIconButton.Visibility =
             string.IsNullOrEmpty(icon) ? Visibility.Collapsed : Visibility.Visible;
-        MessageIconButton.IsHitTestVisible = icon == "\uE838";
-        MessageActions.Visibility = icon == "\uE838" ? Visibility.Visible : Visibility.Collapsed;
+        MessageIconButton.IsHitTestVisible = icon == FolderGlyph;
+        MessageActions.Visibility = icon == FolderGlyph ? Visibility.Visible : Visibility.Collapsed;
         MessageTitle.Text = title;
         MessageDetail.Text = detail;
         MessagePanel.Visibility = Visibility.Visible;
@@ -467,7 +467,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        zoom = Math.Clamp(zoom, 0.5, 8.0);
+        zoom = Math.Clamp(zoom, MinZoom, MaxZoom);
         // Snap near 1 so it's easy to land exactly on fit.
         if (Math.Abs(zoom - 1.0) < 0.01)
         {
