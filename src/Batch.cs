@@ -33,7 +33,7 @@ public static class Batch {
             list = list.OrderBy(f => taken[f]).ThenBy(f => f.Name).ToList();
         }
 
-        var taken_ = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var planned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var sources = new HashSet<string>(list.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
         var daily = new Dictionary<string, int>();
         int width = Math.Max(3, list.Count.ToString().Length);
@@ -58,7 +58,7 @@ public static class Batch {
             }
 
             // Renaming gives up each file's own name; a converted copy leaves the original where it is.
-            string dest = Unique(dir, stem, ext, taken_, o.Convert ? [] : sources, o.Convert ? "" : f.Path);
+            string dest = Unique(dir, stem, ext, planned, o.Convert ? [] : sources, o.Convert ? "" : f.Path);
             plan.Add(new BatchItem(f, dest));
         }
         return plan;
@@ -76,12 +76,12 @@ public static class Batch {
 
     /// <summary>First free name. Never clobbers a file that isn't part of this run.</summary>
     private static string Unique(string dir, string stem, string ext,
-                                 HashSet<string> taken, HashSet<string> sources, string self) {
+                                 HashSet<string> planned, HashSet<string> sources, string self) {
         for (int i = 1; ; i++) {
             string p = Path.Combine(dir, i == 1 ? stem + ext : $"{stem} ({i}){ext}");
             bool occupiedNow = File.Exists(p) && !p.Equals(self, StringComparison.OrdinalIgnoreCase)
                                               && !sources.Contains(p);
-            if (!occupiedNow && taken.Add(p)) return p;
+            if (!occupiedNow && planned.Add(p)) return p;
         }
     }
 

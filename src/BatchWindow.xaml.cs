@@ -182,7 +182,7 @@ public partial class BatchWindow : Window
 		{
 			// Moved out of its folder into Converted when the subfolder option is on.
 			string target = options.Convert && options.IntoSubfolder
-				? Path.Combine("Converted", Path.GetFileName(item.Destination))
+				? Path.Combine(Batch.SubfolderName, Path.GetFileName(item.Destination))
 				: Path.GetFileName(item.Destination);
 			PreviewRows.Children.Add(Row(item.File.Name, target));
 		}

@@ -14,40 +14,40 @@ public partial class MainWindow : Window
 {
     private async void OpenWith(MediaFile file)
     {
-        Windows.Storage.StorageFile file2;
-        try { file2 = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path); }
+        Windows.Storage.StorageFile storageFile;
+        try { storageFile = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ShowToast("Couldn't open Windows Share"); return; }
         if (_shareManager is null)
         {
             _shareManager = DataTransferManagerInterop.GetForWindow(WindowHandle);
             _shareManager.DataRequested += OnShareRequested;
         }
-        _shareFile = file2;
+        _shareFile = storageFile;
         DataTransferManagerInterop.ShowShareUIForWindow(WindowHandle);
     }
 
     private async void OpenInClipchamp(MediaFile file)
     {
-        Windows.Storage.StorageFile f;
-        try { f = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path); }
+        Windows.Storage.StorageFile storageFile;
+        try { storageFile = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ShowToast("Couldn't open this file in Clipchamp"); return; }
         var options = new LauncherOptions
         {
             TargetApplicationPackageFamilyName = ClipchampPackage
         };
-        if (!await Launcher.LaunchFileAsync(f, options))
+        if (!await Launcher.LaunchFileAsync(storageFile, options))
             ShowToast("Clipchamp isn't available for this file");
     }
 
     private async void OpenWithPicker(MediaFile? file)
     {
         if (file is null) return;
-        Windows.Storage.StorageFile f;
-        try { f = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path); }
+        Windows.Storage.StorageFile storageFile;
+        try { storageFile = await Windows.Storage.StorageFile.GetFileFromPathAsync(file.Path); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ShowToast("Couldn't open the Windows app picker"); return; }
         var options = new LauncherOptions { DisplayApplicationPicker = true };
         WinRT.Interop.InitializeWithWindow.Initialize(options, WindowHandle);
-        await Launcher.LaunchFileAsync(f, options);
+        await Launcher.LaunchFileAsync(storageFile, options);
     }
 
     /// <summary>Puts the image on the Windows lock screen or desktop wallpaper and confirms it</summary>

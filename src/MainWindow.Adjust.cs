@@ -10,9 +10,9 @@ namespace Lumen;
 {
     private void UpdateStraighten()
     {
-        var crop = FrameSize;
-        if (crop.IsEmpty || crop.Width <= 0) return;      // measure pass: the panel isn't sized yet
-        var scale = CoverScale(crop.Width, crop.Height, _angle);
+        var size = FrameSize;
+        if (size.IsEmpty || size.Width <= 0) return;      // measure pass: the panel isn't sized yet
+        var scale = CoverScale(size.Width, size.Height, _angle);
         _editScale.ScaleX = _editScale.ScaleY = scale;
         _editRotate.Angle = _angle;
         LayoutCrop();

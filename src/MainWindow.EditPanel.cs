@@ -221,13 +221,13 @@ public partial class MainWindow : Window
         {
             Minimum = min, Maximum = max, Value = 0,
             SmallChange = name == "Straighten" ? .1 : 1,
-            LargeChange = name == "Straighten" ? 1 : VideoJumpSeconds,
+            LargeChange = name == "Straighten" ? 1 : 10,
         };
         AutomationProperties.SetName(slider, name);
         slider.ValueChanged += (_, e) =>
         {
             var snapped = name == "Straighten" ? Math.Round(e.NewValue, 1) : Math.Round(e.NewValue);
-            value.Text = snapped.ToString(format) + (name == "Straighten" ? "" : "");
+            value.Text = snapped.ToString(format);
             changed(snapped);
         };
         head.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2) slider.Value = 0; };

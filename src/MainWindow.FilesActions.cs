@@ -240,10 +240,10 @@ public partial class MainWindow
         }
 
         RemoveFromLists(gone);
-        var makeMsg = gone.Count == 1 ? "Deleted" : $"Deleted {gone.Count} files";
+        var message = gone.Count == 1 ? "Deleted" : $"Deleted {gone.Count} files";
         ShowUndoToast(network.Count > 0
-            ? $"{makeMsg} (undo within {(int)NetworkDeleteDelay.TotalSeconds} s on network drives)"
-            : makeMsg);
+            ? $"{message} (undo within {(int)NetworkDeleteDelay.TotalSeconds} s on network drives)"
+            : message);
         if (refresh) await ShowCurrentAsync();
     }
 
@@ -259,7 +259,7 @@ public partial class MainWindow
         var batch = _held.ToList();
         _held.Clear();
         _undo.RemoveAll(s => s is HeldDeleteStep);     // the hold has ended; no longer undoable
-        int code = Native.DeletePermanently(new WindowInteropHelper(this).Handle, batch).Item1;
+        int code = Native.DeletePermanently(new WindowInteropHelper(this).Handle, batch).code;
         if (batch.Any(File.Exists)) Debug($"held delete left files behind (0x{code:X})");
     }
 

@@ -25,7 +25,7 @@ public partial class MainWindow : Window {
     // then the usual fast jumps.
     private static readonly float[] Speeds = { 0.25f, 0.5f, 0.75f, 1f, 1.25f, 1.5f, 1.75f, 2f, 2.5f, 3f, 4f };
 
-    /// <summary>The "what's new" notes, newest first. Item1 is the version
+    /// <summary>The "what's new" notes, newest first. Version is the release
     /// the note belongs to.</summary>
     private static readonly (string Version, (string Glyph, string Text)[] Changes)[] ReleaseNotes = {
         ("0.6", new (string, string)[] {

@@ -313,7 +313,7 @@ public partial class MainWindow
         if (Current?.IsVideo != true || _vlc is null || !_videoOpened) return;
         var tracks = _vlc.SubtitleTracks;
         if (tracks.Count == 0) { ShowToast("No subtitles"); return; }
-        int index = tracks.ToList().FindIndex(t => t.Item1 == _vlc.SubtitleTrack);
+        int index = tracks.ToList().FindIndex(t => t.Id == _vlc.SubtitleTrack);
         if (index + 1 >= tracks.Count)
         {
             _vlc.SetSubtitleTrack(-1);
@@ -377,8 +377,8 @@ public partial class MainWindow
     }
 
     void NextFrame_Click(object sender, RoutedEventArgs e) => NextFrame();
-    void VolumeUp_Click(object sender, RoutedEventArgs e) => SetVolume(_settings.Volume + VideoJumpSeconds);
-    void VolumeDown_Click(object sender, RoutedEventArgs e) => SetVolume(_settings.Volume - VideoJumpSeconds);
+    void VolumeUp_Click(object sender, RoutedEventArgs e) => SetVolume(_settings.Volume + 10);
+    void VolumeDown_Click(object sender, RoutedEventArgs e) => SetVolume(_settings.Volume - 10);
     void SaveFrame_Click(object sender, RoutedEventArgs e) => SaveFrame();
     void CopyFrame_Click(object sender, RoutedEventArgs e) => CopyFrame();
 }
