@@ -201,9 +201,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                var picture = cell.Picture;
-                var bitmap = await LoadAsync(cell.File.Path);
-                picture.Source = bitmap;
+                cell.Picture.Source = await LoadAsync(cell.File.Path);
                 UpdateCompareCaption(cell);
             }
             catch

@@ -658,9 +658,8 @@ public partial class MainWindow
     private void FileMenu_Opened(object sender, RoutedEventArgs e)
     {
         bool hasFile = Current is not null;
-        bool canShare = hasFile;
-        FileShare.IsEnabled = FileOpenWith.IsEnabled = canShare;
-        FileSaveAs.IsEnabled = FileExplorer.IsEnabled = canShare;
+        FileShare.IsEnabled = FileOpenWith.IsEnabled = hasFile;
+        FileSaveAs.IsEnabled = FileExplorer.IsEnabled = hasFile;
         bool canExport = Current is { IsVideo: false };
         FileExport.IsEnabled = FilePrint.IsEnabled = canExport;
     }

@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         if (notes.Changes == null) notes = ReleaseNotes[0];
 
         FillInfoCard(
-            title: $"What's new in Lumen {Updater.Current.Major}.{Updater.Current.Minor}",
+            title: $"What's new in Lumen {CurrentMinor}",
             subtitle: "Updated. Here's what you can do now.",
             items: notes.Changes.ToList(),
             primary: IsDefaultForPhotos() ? null : ("Make Lumen my default", OpenDefaultAppsSettings));
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
 
     #endregion
 
-    #region Quick look
+    #region Current file and compare
 
     private MediaFile? Current =>
         _index >= 0 && _index < _files.Count ? _files[_index] : null;
@@ -257,7 +257,7 @@ public partial class MainWindow : Window
 
     #endregion
 
-    #region Finding things
+    #region Edit panel and filter bar
 
     private readonly DispatcherTimer _editDebounce = new() { Interval = TimeSpan.FromMilliseconds(30) };
     private readonly RotateTransform _editRotate = new();
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _gridRelayout = new() { Interval = TimeSpan.FromMilliseconds(120) };
     #endregion
 
-    #region Slideshow
+    #region Slideshow and undo
 
     private readonly DispatcherTimer _slideshowTimer = new() { Interval = TimeSpan.FromSeconds(5) };
     private readonly List<UndoStep> _undo = new();

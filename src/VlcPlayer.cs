@@ -503,13 +503,12 @@ public sealed class VlcPlayer : IDisposable
     {
         _gen++;
         // Stopping VLC can block, so tear the player down off the UI thread, after the calls already queued.
-        var mp = _mp;
         Enqueue(() =>
         {
             try
             {
-                mp.Stop();
-                mp.Dispose();
+                _mp.Stop();
+                _mp.Dispose();
             }
             catch
             {
