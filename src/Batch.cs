@@ -169,7 +169,7 @@ public static class Batch {
         for (int i = 0; i < staged.Count; i++) {
             var (item, temp) = staged[i];
             try { File.Move(temp, item.Destination); moved.Add((item.File.Path, item.Destination)); }
-            catch { failed.Add(item.File.Name); try { File.Move(temp, item.File.Path); } catch { } }
+            catch { failed.Add(item.File.Name); try { File.Move(temp, item.File.Path); } catch { moved.Add((item.File.Path, temp)); } }
             progress?.Report((i + 1) / (double)Math.Max(1, staged.Count));
         }
         return (moved, failed);

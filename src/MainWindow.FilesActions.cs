@@ -359,7 +359,7 @@ public partial class MainWindow
                     if (stars > 0) _stars.Set(newPath, stars);
                 }
                 bool intoCurrentTree = _settings.IncludeSubfolders && _folder != null
-                    && folder.StartsWith(_folder, StringComparison.OrdinalIgnoreCase);
+                    && (folder.TrimEnd('\\') + '\\').StartsWith(_folder.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase);
                 if (!intoCurrentTree) RemoveFromLists(done.Select(d => d.file));
             }
         }
@@ -480,7 +480,9 @@ public partial class MainWindow
             var existing = copied.Created.Where(File.Exists).ToList();
             if (existing.Count > 0)
                 await Task.Run(() => Native.DeletePermanently(hwnd, existing));
-            ShowToast(copied.Created.Count == 1 ? "Copy removed" : $"{copied.Created.Count} copies removed");
+            failed = existing.Count(File.Exists);
+            ShowToast(failed > 0 ? $"Undo {step.Label}: {failed} copy(ies) couldn't be removed"
+                : copied.Created.Count == 1 ? "Copy removed" : $"{copied.Created.Count} copies removed");
             return;
         }
         else if (step is RotatedStep rotated)

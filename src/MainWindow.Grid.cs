@@ -159,7 +159,7 @@ namespace Lumen;
         if (extend && _gridAnchor >= 0)
         {
             _gridSel.Clear();
-            int lo = Math.Min(_gridAnchor, index), hi = Math.Max(_gridAnchor, index);
+            int lo = Math.Min(_gridAnchor, index), hi = Math.Min(Math.Max(_gridAnchor, index), _files.Count - 1);
             for (int i = lo; i <= hi; i++) _gridSel.Add(_files[i]);
         }
         else if (toggle)

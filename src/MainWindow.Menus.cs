@@ -378,7 +378,7 @@ public partial class MainWindow
             // image becomes its own file rather than lending its name in place.
             string dir = Path.Combine(Settings.Folder, "Wallpaper");
             Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, $"wallpaper-{DateTime.Now:yyyyMMdd-HHmmss}.jpg");
+            string path = Path.Combine(dir, $"wallpaper-{DateTime.Now:yyyyMMdd-HHmmss-fff}.jpg");
             await Task.Run(() => WriteImage(picture, path, ExportFormat.Jpeg, 95));
 
             // Fill the screen instead of leaving the default fit-with-borders look.

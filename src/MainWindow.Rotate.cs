@@ -110,6 +110,7 @@ public partial class MainWindow
     /// </summary>
     static bool Resave(string path, int quarterTurns)
     {
+        string temp = path + ".lumen-rotate";
         try
         {
             BitmapSource frame;
@@ -124,7 +125,6 @@ public partial class MainWindow
                     : new BmpBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(turned));
 
-            string temp = path + ".lumen-rotate";
             using (var stream = File.Create(temp)) encoder.Save(stream);
             File.Move(temp, path, true);
             return true;
@@ -132,6 +132,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             Debug("rotate re-save failed: " + ex.Message);
+            try { File.Delete(temp); } catch { }
             return false;
         }
     }

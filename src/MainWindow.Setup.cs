@@ -208,7 +208,10 @@ public partial class MainWindow : Window
     private void MakeDefault_Click(object sender, RoutedEventArgs e)
     {
         if (IsDefaultForPhotos())
+        {
             ShowToast("Lumen already opens your photos");
+            return;
+        }
         OpenDefaultAppsSettings();
     }
 

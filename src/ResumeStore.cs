@@ -13,7 +13,7 @@ public sealed class ResumeStore
 {
     private const int MaxEntries = 300;
 
-    private Dictionary<string, long>? _map;
+    private OrderedDictionary<string, long>? _map;
 
     public long Get(string path) => Map.TryGetValue(path, out var ms) ? ms : 0;
 
@@ -35,12 +35,12 @@ public sealed class ResumeStore
         Save();
     }
 
-    private Dictionary<string, long> Map
+    private OrderedDictionary<string, long> Map
     {
         get
         {
             if (_map is not null) return _map;
-            try { if (File.Exists(FilePath)) _map = JsonSerializer.Deserialize<Dictionary<string, long>>(File.ReadAllText(FilePath)); } catch { }
+            try { if (File.Exists(FilePath)) _map = new(JsonSerializer.Deserialize<Dictionary<string, long>>(File.ReadAllText(FilePath))!.DistinctBy(e => e.Key, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase); } catch { }
             return _map ?? (_map = new(StringComparer.OrdinalIgnoreCase));
         }
     }

@@ -59,7 +59,7 @@ public static class VideoTools
             try { Task.Run(() => { try { mp.Stop(); } catch { } }).Wait(TimeSpan.FromSeconds(5)); } catch { }
 
             var fi = new FileInfo(destination);
-            if (!finished) return "Saving took too long and was stopped.";
+            if (!finished) { try { if (fi.Exists) fi.Delete(); } catch { } return "Saving took too long and was stopped."; }
             if (failed || !fi.Exists || fi.Length < 1024)
             {
                 try { if (fi.Exists) fi.Delete(); } catch { }
@@ -226,6 +226,7 @@ public sealed class FramePeek : IDisposable
     private long _pendingMs = -1;
     private bool _paused, _posted;
     private DateTime _lastSeek;
+    private readonly Task _opening;
 
     public FramePeek(string path, int naturalWidth, int naturalHeight, Dispatcher ui, int width = 224)
     {
@@ -248,7 +249,7 @@ public sealed class FramePeek : IDisposable
         {
             Task.Run(() => { if (!_paused) { _paused = true; _mp.SetPause(true); } });
         };
-        Task.Run(() =>
+        _opening = Task.Run(() =>
         {
             var media = new Media(VlcPlayer.Lib, path, FromType.FromPath);
             media.AddOption(":no-audio");
@@ -263,18 +264,22 @@ public sealed class FramePeek : IDisposable
     public void Show(long ms)
     {
         lock (_gate) _pendingMs = ms;
-        Task.Run(() =>
+        Task.Run(Seek);
+
+        void Seek()
         {
             long t;
             lock (_gate)
             {
-                if (_pendingMs < 0 || (DateTime.UtcNow - _lastSeek).TotalMilliseconds < 70) return;
+                if (_pendingMs < 0) return;
+                double wait = 70 - (DateTime.UtcNow - _lastSeek).TotalMilliseconds;
+                if (wait > 0) { Task.Delay(TimeSpan.FromMilliseconds(wait)).ContinueWith(_ => Seek()); return; }   // the last request of a drag still lands
                 t = _pendingMs;
                 _pendingMs = -1;
                 _lastSeek = DateTime.UtcNow;
             }
             try { _mp.Time = t; } catch { }
-        });
+        }
     }
 
     private unsafe void OnFrame()
@@ -292,13 +297,14 @@ public sealed class FramePeek : IDisposable
 
     public void Dispose()
     {
+        lock (_gate) _pendingMs = -1;   // a seek still waiting out the throttle is dropped
         var mp = _mp;
-        var media = _media;
         var buf = _buffer;
-        Task.Run(() =>
+        _opening.ContinueWith(_ =>   // after the media is made and played, so it's disposed too
         {
+            var media = _media;
             try { mp.Stop(); mp.Dispose(); media?.Dispose(); } catch { }
             Marshal.FreeHGlobal(buf);
-        });
+        }, TaskScheduler.Default);
     }
 }

@@ -509,6 +509,7 @@ public sealed class VlcPlayer : IDisposable
             {
                 _mp.Stop();
                 _mp.Dispose();
+                _media?.Dispose();
             }
             catch
             {

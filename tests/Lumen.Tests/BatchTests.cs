@@ -63,4 +63,16 @@ public sealed class BatchTests : IDisposable
         Assert.Equal("first", File.ReadAllText(Path.Combine(_dir, "Trip 002.jpg")));
         Assert.Equal(2, Directory.GetFiles(_dir).Length);
     }
+
+    [Fact]
+    public void RenamingInPlaceTellsWhereAFileIsLeftWhenItsNameIsTaken()
+    {
+        var a = Make("a.jpg", "a");
+        var plan = new List<BatchItem> { new(Make("b.jpg"), a.Path), new(a, Path.Combine(_dir, "missing", "x.jpg")) };
+
+        var (moved, failed) = Batch.RenameInPlace(plan, null);
+
+        Assert.Equal(new[] { "a.jpg" }, failed);
+        Assert.Equal("a", File.ReadAllText(Assert.Single(moved, m => m.from == a.Path).to));
+    }
 }

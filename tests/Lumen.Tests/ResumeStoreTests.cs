@@ -13,6 +13,21 @@ public sealed class ResumeStoreTests
         new ResumeStore().Update("/videos/Trip.mp4", Minute, 10 * Minute, 10 * Minute);
 
         Assert.Equal(Minute, new ResumeStore().Get("/videos/Trip.mp4"));
+        Assert.Equal(Minute, new ResumeStore().Get("/VIDEOS/trip.mp4"));    // paths differ only in case on Windows
+    }
+
+    [Fact]
+    public void AFullStoreDropsTheLeastRecentlyWatched()
+    {
+        var store = new ResumeStore();
+        for (int i = 0; i < 300; i++) store.Update($"/videos/{i}.mp4", Minute, 10 * Minute, 0);
+
+        store.Update("/videos/0.mp4", 2 * Minute, 10 * Minute, 0);
+        store.Update("/videos/new.mp4", Minute, 10 * Minute, 0);
+
+        Assert.Equal(2 * Minute, store.Get("/videos/0.mp4"));
+        Assert.Equal(Minute, store.Get("/videos/new.mp4"));
+        Assert.Equal(0, store.Get("/videos/1.mp4"));
     }
 
     [Theory]
